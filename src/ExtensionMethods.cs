@@ -1,0 +1,51 @@
+using System;
+using System.Collections.Generic;
+using System.Windows;
+
+namespace DaldaDex
+{
+    public static class ExtensionMethods
+    {
+        private static Action EmptyDelegate = delegate () { };
+
+        /// <summary>
+        /// Invoking an empty delegate at Render priority returns only after pending rendering runs,
+        /// so the element redraws during long work on the UI thread.
+        /// </summary>
+        public static void Refresh(this UIElement uiElement)
+        {
+            uiElement.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Render, EmptyDelegate);
+        }
+
+        /// <summary>
+        /// Replaces every match using the given comparison, one per call. Example: ("aXbx", "x",
+        /// "y", OrdinalIgnoreCase) gives "ayby".
+        /// </summary>
+        public static string Replace(this string source, string oldString, string newString, StringComparison comp)
+        {
+            // Get the index of the original string.
+            int index = source.IndexOf(oldString, comp);
+
+            // Determine if we found a match.
+            bool MatchFound = index >= 0;
+
+            if (MatchFound)
+            {
+                // Remove the old text.
+                source = source.Remove(index, oldString.Length);
+
+                // Insert the new text.
+                source = source.Insert(index, newString);
+            }
+
+            // Recurse while a match remains.
+            if (source.IndexOf(oldString, comp) != -1)
+            {
+                source = (Replace(source, oldString, newString, comp));
+            }
+
+            // Return the modified source.
+            return source;
+        }
+    }
+}
