@@ -478,7 +478,7 @@ namespace DaldaDex
             StartProcess(pathToCmd, "/C Msdtc.exe -Install");
 
             var msdtc = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == "MSDTC");
-            ServiceHelper.ChangeStartMode(msdtc, ServiceStartMode.Automatic);
+            ServiceHelper.ChangeStartMode(msdtc, System.ServiceProcess.ServiceStartMode.Automatic);
 
             return msdtc;
         }

@@ -1,0 +1,26 @@
+using System;
+using Xunit;
+
+namespace DaldaDex.Tests
+{
+    public class ExtensionMethodsTests
+    {
+        [Fact]
+        public void Replace_TurnsTheMachineNameIntoADotWhateverItsCase()
+        {
+            Assert.Equal(@".\BRALANOR", @"pc1\BRALANOR".Replace("PC1", ".", StringComparison.OrdinalIgnoreCase));
+        }
+
+        [Fact]
+        public void Replace_ReplacesEveryMatch()
+        {
+            Assert.Equal("ayby", "aXbx".Replace("x", "y", StringComparison.OrdinalIgnoreCase));
+        }
+
+        [Fact]
+        public void Replace_LeavesTextWithNoMatchAsItIs()
+        {
+            Assert.Equal(@".\BRALANOR", @".\BRALANOR".Replace("PC1", ".", StringComparison.OrdinalIgnoreCase));
+        }
+    }
+}
