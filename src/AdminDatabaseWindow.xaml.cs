@@ -54,6 +54,7 @@ namespace DaldaDex
             adminMdfLocationTextBox.ClearValue(TextBox.BorderBrushProperty);
             adminLdfLocationTextBox.ClearValue(TextBox.BorderBrushProperty);
             infoLabel.Content = "";
+            mainWindow.attachMdfLdfFiles = false;
 
             // Zip mode skips this block and is checked on its own below.
             if(restoreFromBakCheckBox.IsChecked == true || attachMdfLdfCheckBox.IsChecked == true)

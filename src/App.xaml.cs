@@ -20,6 +20,9 @@ namespace DaldaDex
             {
                 // Re-run the application with administrator privileges
                 ProcessStartInfo processInfo = new ProcessStartInfo(System.Reflection.Assembly.GetEntryAssembly().CodeBase);
+                // The arguments go along, quoted, with trailing backslashes doubled so a closing
+                // quote stays a quote: an unattended run keeps its command line.
+                processInfo.Arguments = string.Join(" ", Array.ConvertAll(e.Args, arg => $"\"{arg}{new string('\\', arg.Length - arg.TrimEnd('\\').Length)}\""));
                 processInfo.UseShellExecute = true;
                 processInfo.Verb = "runas";
                 Process.Start(processInfo);

@@ -95,8 +95,8 @@ namespace DaldaDex
                 var resourceName = $"{thisExe.EntryPoint.DeclaringType.Namespace}.Resources.{new AssemblyName(args.Name).Name}.dll";
                 using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName))
                 {
-                    // A missing resource gives a null stream here, so any assembly not embedded
-                    // under that name fails in this handler rather than returning null.
+                    // An assembly not embedded under that name is left to the ordinary lookup.
+                    if (stream == null) return null;
                     var assemblyData = new byte[stream.Length];
                     // A single Read is relied on to fill the whole buffer; the manifest stream is
                     // read in one call.
@@ -107,13 +107,12 @@ namespace DaldaDex
         }
 
         /// <summary>
-        /// OnActivated fires each time the window gains focus, so command line handling can run
-        /// more than once; shouldRunAfterLaunch stays true, and only the disabled Go button shows
-        /// the run already began.
+        /// ContentRendered fires once, after the window is first drawn, so the command line is
+        /// applied and an unattended run started once per launch.
         /// </summary>
-        protected override void OnActivated(EventArgs e)
+        protected override void OnContentRendered(EventArgs e)
         {
-            base.OnActivated(e);
+            base.OnContentRendered(e);
             CheckForCmdLineArgs();
         }
 
@@ -290,6 +289,7 @@ namespace DaldaDex
         private void attachExistingAdminDatabaseCheckBox_Checked(object sender, RoutedEventArgs e)
         {
             adminWindow = new AdminDatabaseWindow(this) {Owner = this, ShowInTaskbar = false, Height = 120};
+            adminWindowIsClosed = false;
 
             LaunchAdminWindow();
         }
@@ -348,7 +348,10 @@ namespace DaldaDex
                     // With an MDF location but no LDF location given, the log goes to the same
                     // folder as the data file.
                     if (Array.FindAll(cmdArgs, r => r.ToUpper().Contains(@"LDFLOCATION")).Count() == 0)
+                    {
                         useSamePathAsMDFCheckBox.IsChecked = true;
+                        ldfTextBox.Text = mdfTextBox.Text;
+                    }
                 }
 
                 if (cmdArg.ToUpper().Contains(@"/LDFLOCATION"))
@@ -614,7 +617,7 @@ namespace DaldaDex
             ClearBorderBrush();
 
             // A "MACHINE\INSTANCE" name is reduced to ".\INSTANCE" once the machine part matches
-            // this computer; e.g. "PC1\BRALANOR" on PC1 becomes ".\BSA".
+            // this computer; e.g. "PC1\BRALANOR" on PC1 becomes ".\BRALANOR".
             if (!instanceName.StartsWith(@".\"))
             {
                 var server = instanceName.Split(Convert.ToChar(@"\"))[0].ToUpper();
@@ -941,12 +944,13 @@ namespace DaldaDex
         }
 
         /// <summary>
-        /// True when none of the three admin window sources is chosen, which means the embedded
-        /// backup is used.
+        /// True when the admin window was cancelled or none of its three sources is chosen, which
+        /// means the embedded backup is used.
         /// </summary>
         private bool DefaultAdminIsSelected()
         {
-            if (adminWindow.restoreFromBakCheckBox.IsChecked == false &&
+            if (adminWindowIsClosed ||
+                        adminWindow.restoreFromBakCheckBox.IsChecked == false &&
                         adminWindow.attachMdfLdfCheckBox.IsChecked == false &&
                         adminWindow.restoreFromZipCheckBox.IsChecked == false)
                 return true;
