@@ -126,34 +126,46 @@ namespace DaldaDex
                 if (!tempFolderPath.EndsWith(Path.DirectorySeparatorChar.ToString()))
                     tempFolderPath += Path.DirectorySeparatorChar;
 
-                using (ZipArchive archive = ZipFile.OpenRead(adminMdfLocationTextBox.Text))
+                // A damaged or empty zip, or an entry that is already in the temp folder, is
+                // rejected like a wrong file.
+                try
                 {
-                    //there should only be one .bak file in the .zip
-                    var backupFile = archive.Entries.First();
-                    string zipEntryName = backupFile.FullName;
-
-                    // Only the first entry is checked and recorded as the backup path. Its name
-                    // may hold "..\" parts, so it is resolved to a full path before the test.
-                    string entryPath = Path.GetFullPath(Path.Combine(tempFolderPath, zipEntryName));
-                    // The resolved entry must stay inside the temp folder, or the zip is rejected
-                    // and the backup path is cleared.
-                    if (!entryPath.StartsWith(tempFolderPath, StringComparison.OrdinalIgnoreCase))
+                    using (ZipArchive archive = ZipFile.OpenRead(adminMdfLocationTextBox.Text))
                     {
-                        pathToAdminBakFile = string.Empty;
-                        adminMdfLocationTextBox.BorderBrush = Brushes.Red;
-                        infoLabel.Content = "Invalid File";
-                        return false;
+                        //there should only be one .bak file in the .zip
+                        var backupFile = archive.Entries.First();
+                        string zipEntryName = backupFile.FullName;
+
+                        // Only the first entry is checked and recorded as the backup path. Its name
+                        // may hold "..\" parts, so it is resolved to a full path before the test.
+                        string entryPath = Path.GetFullPath(Path.Combine(tempFolderPath, zipEntryName));
+                        // The resolved entry must stay inside the temp folder, or the zip is rejected
+                        // and the backup path is cleared.
+                        if (!entryPath.StartsWith(tempFolderPath, StringComparison.OrdinalIgnoreCase))
+                        {
+                            pathToAdminBakFile = string.Empty;
+                            adminMdfLocationTextBox.BorderBrush = Brushes.Red;
+                            infoLabel.Content = "Invalid File";
+                            return false;
+                        }
+
+                        pathToAdminBakFile = entryPath;
                     }
 
-                    pathToAdminBakFile = entryPath;
+                    // ZipFile.ExtractToDirectory throws if a target file already exists, so a copy
+                    // left from an earlier run is removed first.
+                    if (File.Exists(pathToAdminBakFile))
+                        File.Delete(pathToAdminBakFile);
+
+                    ZipFile.ExtractToDirectory(adminMdfLocationTextBox.Text, Path.GetTempPath());
                 }
-
-                // ZipFile.ExtractToDirectory throws if a target file already exists, so a copy
-                // left from an earlier run is removed first.
-                if (File.Exists(pathToAdminBakFile))
-                    File.Delete(pathToAdminBakFile);
-
-                ZipFile.ExtractToDirectory(adminMdfLocationTextBox.Text, Path.GetTempPath());
+                catch (Exception ex) when (ex is IOException || ex is InvalidDataException || ex is InvalidOperationException)
+                {
+                    pathToAdminBakFile = string.Empty;
+                    adminMdfLocationTextBox.BorderBrush = Brushes.Red;
+                    infoLabel.Content = "Invalid File";
+                    return false;
+                }
             }
 
             return true;

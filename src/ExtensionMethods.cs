@@ -19,7 +19,8 @@ namespace DaldaDex
 
         /// <summary>
         /// Replaces every match using the given comparison, one per call. Example: ("aXbx", "x",
-        /// "y", OrdinalIgnoreCase) gives "ayby".
+        /// "y", OrdinalIgnoreCase) gives "ayby". Inserted text is not searched again, and an empty
+        /// searched text matches nothing.
         /// </summary>
         public static string Replace(this string source, string oldString, string newString, StringComparison comp)
         {
@@ -27,7 +28,7 @@ namespace DaldaDex
             int index = source.IndexOf(oldString, comp);
 
             // Determine if we found a match.
-            bool MatchFound = index >= 0;
+            bool MatchFound = index >= 0 && oldString.Length > 0;
 
             if (MatchFound)
             {
@@ -38,10 +39,11 @@ namespace DaldaDex
                 source = source.Insert(index, newString);
             }
 
-            // Recurse while a match remains.
-            if (source.IndexOf(oldString, comp) != -1)
+            // Recurse on the text after the inserted text while a match remains there.
+            int end = index + newString.Length;
+            if (MatchFound && source.IndexOf(oldString, end, comp) != -1)
             {
-                source = (Replace(source, oldString, newString, comp));
+                source = source.Substring(0, end) + Replace(source.Substring(end), oldString, newString, comp);
             }
 
             // Return the modified source.

@@ -627,7 +627,7 @@ namespace DaldaDex
                     instanceTextBox.BorderBrush = Brushes.Red;
                     return false;
                 }
-                instanceTextBox.Text = instanceTextBox.Text.Replace(server, ".", StringComparison.OrdinalIgnoreCase);
+                instanceTextBox.Text = "." + instanceName.Substring(server.Length);
             }
             return true;
         }
@@ -913,6 +913,8 @@ namespace DaldaDex
 
             var emailServicePath = $"{sharedToolsPath}Email Service.exe";
 
+            // The admin database step makes this folder only when it writes the embedded backup.
+            Directory.CreateDirectory(sharedToolsPath);
             File.WriteAllBytes(emailServicePath, Properties.Resources.Email_Service);
 
             UpdateProgressWindow("Installing Email Service...", "Green");
@@ -926,21 +928,24 @@ namespace DaldaDex
 
         private string StartProcess(string pathToExecutable, string args)
         {
-            var process = new Process();
-            process.StartInfo.FileName = pathToExecutable;
-            process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            process.StartInfo.Arguments = args;
-            process.StartInfo.CreateNoWindow = true;
-            process.StartInfo.UseShellExecute = false;
-            process.StartInfo.RedirectStandardError = true;
-            process.StartInfo.RedirectStandardOutput = true;
-            process.Start();
-            // Only standard output is read, despite the variable name; standard error is
-            // redirected but never read.
-            var error = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
+            using (var process = new Process())
+            {
+                process.StartInfo.FileName = pathToExecutable;
+                process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                process.StartInfo.Arguments = args;
+                process.StartInfo.CreateNoWindow = true;
+                process.StartInfo.UseShellExecute = false;
+                process.StartInfo.RedirectStandardError = true;
+                process.StartInfo.RedirectStandardOutput = true;
+                process.Start();
+                // Only standard output is returned, despite the variable name; standard error is
+                // read in the background and dropped, so a full error pipe cannot stop the child.
+                process.BeginErrorReadLine();
+                var error = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
 
-            return error;
+                return error;
+            }
         }
 
         /// <summary>

@@ -22,5 +22,12 @@ namespace DaldaDex.Tests
         {
             Assert.Equal(@".\BRALANOR", @".\BRALANOR".Replace("PC1", ".", StringComparison.OrdinalIgnoreCase));
         }
+
+        [Fact]
+        public void Replace_EndsWhenTheReplacementHoldsTheSearchedTextOrThatTextIsEmpty()
+        {
+            Assert.Equal("xxbxx", "xbx".Replace("x", "xx", StringComparison.OrdinalIgnoreCase));
+            Assert.Equal("PC1", "PC1".Replace("", ".", StringComparison.OrdinalIgnoreCase));
+        }
     }
 }
