@@ -245,7 +245,7 @@ namespace DaldaDex
             // clears and disables the fields, so they must be re-enabled after this line.
             attachMdfLdfCheckBox.IsChecked = restoreFromZipCheckBox.IsChecked = false;
             adminMdflabel.Content = "Admin Database .BAK File Location";
-            SetPathAsCustomPathsCheckBox.Visibility = adminLdflabel_Copy.Visibility = adminLdfLocationTextBox.Visibility = ldfBrowseButton.Visibility = Visibility.Hidden;
+            SetPathAsCustomPathsCheckBox.Visibility = adminLdflabel.Visibility = adminLdfLocationTextBox.Visibility = ldfBrowseButton.Visibility = Visibility.Hidden;
             adminMdfLocationTextBox.IsEnabled = mdfBrowseButton.IsEnabled = true;
             SetPathAsCustomPathsCheckBox.IsChecked = adminLdfLocationTextBox.IsEnabled = ldfBrowseButton.IsEnabled = false;
             adminMdfLocationTextBox.Focus();
@@ -258,7 +258,7 @@ namespace DaldaDex
             restoreFromBakCheckBox.IsChecked = restoreFromZipCheckBox.IsChecked = false;
             SetPathAsCustomPathsCheckBox.Visibility = Visibility.Visible;
             ldfBrowseButton.IsEnabled = mdfBrowseButton.IsEnabled = adminLdfLocationTextBox.IsEnabled = adminMdfLocationTextBox.IsEnabled = true;
-            adminLdflabel_Copy.Visibility = SetPathAsCustomPathsCheckBox.Visibility = ldfBrowseButton.Visibility = attachMdfLdfCheckBox.Visibility = adminLdfLocationTextBox.Visibility = Visibility.Visible;
+            adminLdflabel.Visibility = SetPathAsCustomPathsCheckBox.Visibility = ldfBrowseButton.Visibility = attachMdfLdfCheckBox.Visibility = adminLdfLocationTextBox.Visibility = Visibility.Visible;
             adminMdfLocationTextBox.Focus();
         }
 
@@ -275,7 +275,7 @@ namespace DaldaDex
         private void restoreFromBakCheckBox_Unchecked(object sender, RoutedEventArgs e)
         {
             adminMdflabel.Content = "Admin Database MDF File Location";
-            adminLdflabel_Copy.Visibility = SetPathAsCustomPathsCheckBox.Visibility = ldfBrowseButton.Visibility = attachMdfLdfCheckBox.Visibility = adminLdfLocationTextBox.Visibility = Visibility.Visible;
+            adminLdflabel.Visibility = SetPathAsCustomPathsCheckBox.Visibility = ldfBrowseButton.Visibility = attachMdfLdfCheckBox.Visibility = adminLdfLocationTextBox.Visibility = Visibility.Visible;
             adminMdfLocationTextBox.IsEnabled = mdfBrowseButton.IsEnabled = false;
             SetPathAsCustomPathsCheckBox.Visibility = Visibility.Hidden;
         }
@@ -329,7 +329,7 @@ namespace DaldaDex
             // Unchecked handlers it triggers disable the fields.
             restoreFromBakCheckBox.IsChecked = attachMdfLdfCheckBox.IsChecked = false;
             adminMdflabel.Content = "Admin Database ZIP File Location";
-            SetPathAsCustomPathsCheckBox.Visibility = adminLdflabel_Copy.Visibility = adminLdfLocationTextBox.Visibility = ldfBrowseButton.Visibility = Visibility.Hidden;
+            SetPathAsCustomPathsCheckBox.Visibility = adminLdflabel.Visibility = adminLdfLocationTextBox.Visibility = ldfBrowseButton.Visibility = Visibility.Hidden;
             adminMdfLocationTextBox.IsEnabled = mdfBrowseButton.IsEnabled = true;
             SetPathAsCustomPathsCheckBox.IsChecked = adminLdfLocationTextBox.IsEnabled = ldfBrowseButton.IsEnabled = false;
             adminMdfLocationTextBox.Focus();

@@ -28,9 +28,9 @@ namespace DaldaDex
             int index = source.IndexOf(oldString, comp);
 
             // Determine if we found a match.
-            bool MatchFound = index >= 0 && oldString.Length > 0;
+            bool matchFound = index >= 0 && oldString.Length > 0;
 
-            if (MatchFound)
+            if (matchFound)
             {
                 // Remove the old text.
                 source = source.Remove(index, oldString.Length);
@@ -41,7 +41,7 @@ namespace DaldaDex
 
             // Recurse on the text after the inserted text while a match remains there.
             int end = index + newString.Length;
-            if (MatchFound && source.IndexOf(oldString, end, comp) != -1)
+            if (matchFound && source.IndexOf(oldString, end, comp) != -1)
             {
                 source = source.Substring(0, end) + Replace(source.Substring(end), oldString, newString, comp);
             }

@@ -404,7 +404,7 @@ namespace DaldaDex
             // netsh command.
             var sqlServrPath = string.Format(@"{0}\Binn\sqlservr.exe", sqlServer.RootDirectory).Replace("\"", string.Empty);
 
-            var firewallRuleDictionary = new List<Tuple<string, string>>
+            var firewallRules = new List<Tuple<string, string>>
             {
                 new Tuple<string, string>("BRALANOR SQL",
                     $"netsh advfirewall firewall add rule name=\"BRALANOR SQL\" dir=in action=allow program=\"{sqlServrPath}\" enable=yes"),
@@ -428,7 +428,7 @@ namespace DaldaDex
             firewallManager.EnableRuleGroup(int.MaxValue, "Distributed Transaction Coordinator", true);
             UpdateProgressWindow("DTC Allowed through firewall...", "Green");
 
-            foreach (var rule in firewallRuleDictionary)
+            foreach (var rule in firewallRules)
             {
                 // The email port rule is only added when the email service is being installed.
                 if (rule.Item1 == "BRALANOR Email Service" && installEmailServiceCheckBox.IsChecked == false) continue;
@@ -645,11 +645,11 @@ namespace DaldaDex
         {
             // The shared tools live under the 32-bit Program Files, which is "program files (x86)"
             // on a 64-bit OS.
-            var rootDrive = is64BitOperatingSystem ? @"C:\program files (x86)" : @"C:\program files";
+            var programFilesPath = is64BitOperatingSystem ? @"C:\program files (x86)" : @"C:\program files";
 
             // Both branches combine the same way; the relative path is joined to whichever root
             // was chosen above.
-            sharedToolsPath = is64BitOperatingSystem ? Path.Combine(rootDrive, sharedToolsPath) : Path.Combine(rootDrive, sharedToolsPath);
+            sharedToolsPath = is64BitOperatingSystem ? Path.Combine(programFilesPath, sharedToolsPath) : Path.Combine(programFilesPath, sharedToolsPath);
 
             const string adminDatabaseName = "D000Admin";
             var pathToAdminBackup = $"{sharedToolsPath}{adminDatabaseName}.BAK";
@@ -663,7 +663,7 @@ namespace DaldaDex
                 {
                     UpdateProgressWindow("Copying Admin database backup file...", "Green");
 
-                    CreateMissingFolders(rootDrive);
+                    CreateMissingFolders(programFilesPath);
 
                     File.WriteAllBytes(pathToAdminBackup, Properties.Resources.D000ADMIN);
 
@@ -938,13 +938,13 @@ namespace DaldaDex
                 process.StartInfo.RedirectStandardError = true;
                 process.StartInfo.RedirectStandardOutput = true;
                 process.Start();
-                // Only standard output is returned, despite the variable name; standard error is
-                // read in the background and dropped, so a full error pipe cannot stop the child.
+                // Only standard output is returned; standard error is read in the background and
+                // dropped, so a full error pipe cannot stop the child.
                 process.BeginErrorReadLine();
-                var error = process.StandardOutput.ReadToEnd();
+                var output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
 
-                return error;
+                return output;
             }
         }
 
@@ -963,7 +963,7 @@ namespace DaldaDex
             return false;
         }
 
-        private void ShowOrHideAdmingPathsButton()
+        private void ShowOrHideAdminPathsButton()
         {
             if (DefaultAdminIsSelected())
             {
@@ -985,7 +985,7 @@ namespace DaldaDex
             Opacity = 1;
             Effect = null;
 
-            ShowOrHideAdmingPathsButton();
+            ShowOrHideAdminPathsButton();
         }
 
         public static void AddFileSecurity(string fileName, string account, FileSystemRights rights, AccessControlType controlType)
