@@ -620,7 +620,7 @@ namespace DaldaDex
             // this computer; e.g. "PC1\BRALANOR" on PC1 becomes ".\BRALANOR".
             if (!instanceName.StartsWith(@".\"))
             {
-                var server = instanceName.Split(Convert.ToChar(@"\"))[0].ToUpper();
+                var server = instanceName.Split('\\')[0].ToUpper();
                 if( server != Environment.MachineName)
                 {
                     UpdateProgressWindow("The SQL Instance is not local.", "Red");
@@ -647,9 +647,7 @@ namespace DaldaDex
             // on a 64-bit OS.
             var programFilesPath = is64BitOperatingSystem ? @"C:\program files (x86)" : @"C:\program files";
 
-            // Both branches combine the same way; the relative path is joined to whichever root
-            // was chosen above.
-            sharedToolsPath = is64BitOperatingSystem ? Path.Combine(programFilesPath, sharedToolsPath) : Path.Combine(programFilesPath, sharedToolsPath);
+            sharedToolsPath = Path.Combine(programFilesPath, sharedToolsPath);
 
             const string adminDatabaseName = "D000Admin";
             var pathToAdminBackup = $"{sharedToolsPath}{adminDatabaseName}.BAK";
@@ -878,12 +876,11 @@ namespace DaldaDex
 
         private void UpdateProgressWindow(string text, string color = "Green")
         {
-            var progressWin = progressWindow;
             var converter = new BrushConverter();
 
             // The range starts and ends at the document end, so setting its text appends a line
             // and the color applies only to it.
-            var range = new TextRange(progressWin.Document.ContentEnd, progressWin.Document.ContentEnd)
+            var range = new TextRange(progressWindow.Document.ContentEnd, progressWindow.Document.ContentEnd)
             {
                 Text = text + "\r"
             };
