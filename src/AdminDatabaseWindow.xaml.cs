@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using Microsoft.WindowsAPICodePack.Dialogs;
-using static DaldaDex.ConfigToolHelper;
 using System.ServiceProcess;
 using System.IO;
 using System.Security.Principal;

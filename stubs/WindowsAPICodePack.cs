@@ -2,10 +2,6 @@
 // It holds only the members this program calls and hands on to the framework's own dialogs: Windows
 // Forms' FolderBrowserDialog to pick a folder, WPF's OpenFileDialog to pick a file.
 
-namespace Microsoft.WindowsAPICodePack.Shell
-{
-}
-
 namespace Microsoft.WindowsAPICodePack.Dialogs
 {
     public enum CommonFileDialogResult
