@@ -6,7 +6,7 @@ namespace DaldaDex.Tests
     public class ExtensionMethodsTests
     {
         [Fact]
-        public void Replace_TurnsTheMachineNameIntoADotWhateverItsCase()
+        public void Replace_MatchesTheSearchedTextWhateverItsCase()
         {
             Assert.Equal(@".\BRALANOR", @"pc1\BRALANOR".Replace("PC1", ".", StringComparison.OrdinalIgnoreCase));
         }
