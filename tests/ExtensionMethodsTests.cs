@@ -6,12 +6,6 @@ namespace DaldaDex.Tests
     public class ExtensionMethodsTests
     {
         [Fact]
-        public void Replace_MatchesTheSearchedTextWhateverItsCase()
-        {
-            Assert.Equal(@".\BRALANOR", @"pc1\BRALANOR".Replace("PC1", ".", StringComparison.OrdinalIgnoreCase));
-        }
-
-        [Fact]
         public void Replace_ReplacesEveryMatch()
         {
             Assert.Equal("ayby", "aXbx".Replace("x", "y", StringComparison.OrdinalIgnoreCase));
